@@ -8,13 +8,15 @@ namespace DALRIRIO.Licensing;
 public static class MachineFingerprint
 {
     /// <summary>32 upper-case hex digits; compare without case.</summary>
-    public static string ComputeMachineId()
-    {
-        var source = string.Join('|',
-            Environment.MachineName,
+    public static string ComputeMachineId() =>
+        FromSerials(
             MachineHardwareProfile.ReadWmi("Win32_Processor", "ProcessorId"),
             MachineHardwareProfile.ReadWmi("Win32_BaseBoard", "SerialNumber"),
             MachineHardwareProfile.ReadWmi("Win32_BIOS", "SerialNumber"));
+
+    internal static string FromSerials(string processorId, string boardSerial, string biosSerial)
+    {
+        var source = string.Join('|', Environment.MachineName, processorId, boardSerial, biosSerial);
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(source.ToUpperInvariant()));
         return Convert.ToHexString(hash, 0, 16);
     }
@@ -31,16 +33,22 @@ public sealed class MachineHardwareProfile
     public string BiosSerial { get; init; } = string.Empty;
     public string OperatingSystem { get; init; } = string.Empty;
 
-    public static MachineHardwareProfile Collect() => new()
+    public static MachineHardwareProfile Collect()
     {
-        MachineId = MachineFingerprint.ComputeMachineId(),
-        ComputerName = Environment.MachineName,
-        Processor = ReadWmi("Win32_Processor", "Name"),
-        ProcessorId = ReadWmi("Win32_Processor", "ProcessorId"),
-        BoardSerial = ReadWmi("Win32_BaseBoard", "SerialNumber"),
-        BiosSerial = ReadWmi("Win32_BIOS", "SerialNumber"),
-        OperatingSystem = ReadWmi("Win32_OperatingSystem", "Caption")
-    };
+        var processorId = ReadWmi("Win32_Processor", "ProcessorId");
+        var boardSerial = ReadWmi("Win32_BaseBoard", "SerialNumber");
+        var biosSerial = ReadWmi("Win32_BIOS", "SerialNumber");
+        return new MachineHardwareProfile
+        {
+            MachineId = MachineFingerprint.FromSerials(processorId, boardSerial, biosSerial),
+            ComputerName = Environment.MachineName,
+            Processor = ReadWmi("Win32_Processor", "Name"),
+            ProcessorId = processorId,
+            BoardSerial = boardSerial,
+            BiosSerial = biosSerial,
+            OperatingSystem = ReadWmi("Win32_OperatingSystem", "Caption")
+        };
+    }
 
     /// <summary>The first non-empty value of a WMI property; empty when WMI can't be read, as off Windows.</summary>
     internal static string ReadWmi(string className, string property)

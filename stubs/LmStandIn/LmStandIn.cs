@@ -97,6 +97,8 @@ public sealed class LicenseManagerStandIn : IDisposable
                     : (404, new { Ok = false, Code = "not_found", Message = "No such checkout." });
             case "/api/published":
                 return (404, new { Ok = false, Code = "not_found", Message = "No published build." });
+            case var page when page.StartsWith("/pay/"):
+                return (200, new { Ok = false, Message = "This stand-in takes no payments: the checkout stays unpaid." });
             default:
                 return (404, new { Ok = false, Code = "not_found", Message = "No such call." });
         }
