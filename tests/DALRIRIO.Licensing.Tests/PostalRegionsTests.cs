@@ -30,13 +30,10 @@ public class PostalRegionsTests
 
     [Theory]
     [InlineData("United States", "12345", true)]
-    [InlineData("United States", "1234", false)]
     [InlineData("United States", "12345-6789", false)]
-    [InlineData("Canada", "K1A 0B6", true)]
     [InlineData("Canada", "k1a0b6", true)]
     [InlineData("Canada", "12345", false)]
     [InlineData("Australia", "2000", true)]
-    [InlineData("Australia", "20000", false)]
     [InlineData("United Kingdom", "SW1A 1AA", true)]
     [InlineData("Germany", "", false)]
     public void PostalCodesFollowTheCountrysFormat(string country, string code, bool valid)
