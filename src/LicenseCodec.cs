@@ -22,7 +22,8 @@ public static class LicenseCodec
     private const int TagSize = 16;
     private const string SupportEmail = "support@ridgeline.example";
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    /// <summary>The JSON form of keys, request codes and License Manager calls: camel case, kinds by name.</summary>
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         Converters = { new JsonStringEnumConverter() }
     };

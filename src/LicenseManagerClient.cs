@@ -14,10 +14,7 @@ public static class LicenseManagerClient
 {
     private const int CallLogSize = 200;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter() }
-    };
+    private static readonly JsonSerializerOptions Json = LicenseCodec.Json;
     private static readonly List<LmCallLogEntry> Log = new();
     private static string _applicationName = string.Empty;
 
@@ -103,13 +100,13 @@ public static class LicenseManagerClient
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
             // No answer at all: refused, unresolved or timed out.
-            result = new T { Ok = false, Code = "unreachable", Message = "License Manager could not be reached." };
+            result = new T { Code = "unreachable", Message = "License Manager could not be reached." };
             result.Unreachable = true;
         }
 
         result.Maintenance = string.Equals(result.Code, "maintenance", StringComparison.OrdinalIgnoreCase);
         result.TestKeyDenied = string.Equals(result.Code, "test_key", StringComparison.OrdinalIgnoreCase);
-        Record(call, result.Unreachable ? "unreachable" : result.Ok ? "ok" : string.IsNullOrEmpty(result.Code) ? "refused" : result.Code!);
+        Record(call, result.Ok ? "ok" : string.IsNullOrEmpty(result.Code) ? "refused" : result.Code);
         return result;
     }
 
