@@ -69,6 +69,10 @@ public partial class LicenseWindow : Window
         }
     }
 
+    /// <summary>The support link reads the view model's e-mail on click, so it is the request on screen.</summary>
+    private void OnSupportMailClick(object sender, RoutedEventArgs e) =>
+        Process.Start(new ProcessStartInfo { FileName = _viewModel.SupportMailtoUri, UseShellExecute = true });
+
     private void OnRequestNavigate(object sender, RequestNavigateEventArgs e)
     {
         if (e.Uri is not null)
