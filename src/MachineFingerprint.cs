@@ -8,11 +8,11 @@ namespace DALRIRIO.Licensing;
 public static class MachineFingerprint
 {
     /// <summary>32 upper-case hex digits; compare without case.</summary>
-    public static string ComputeMachineId() =>
-        FromSerials(
-            MachineHardwareProfile.ReadWmi("Win32_Processor", "ProcessorId"),
-            MachineHardwareProfile.ReadWmi("Win32_BaseBoard", "SerialNumber"),
-            MachineHardwareProfile.ReadWmi("Win32_BIOS", "SerialNumber"));
+    public static string ComputeMachineId()
+    {
+        var (processorId, boardSerial, biosSerial) = MachineHardwareProfile.Serials.Value;
+        return FromSerials(processorId, boardSerial, biosSerial);
+    }
 
     internal static string FromSerials(string processorId, string boardSerial, string biosSerial)
     {
@@ -33,11 +33,13 @@ public sealed class MachineHardwareProfile
     public string BiosSerial { get; init; } = string.Empty;
     public string OperatingSystem { get; init; } = string.Empty;
 
+    /// <summary>The serials behind the machine id, read from WMI once a run: both the id and the profile use them.</summary>
+    internal static readonly Lazy<(string ProcessorId, string BoardSerial, string BiosSerial)> Serials = new(() =>
+        (ReadWmi("Win32_Processor", "ProcessorId"), ReadWmi("Win32_BaseBoard", "SerialNumber"), ReadWmi("Win32_BIOS", "SerialNumber")));
+
     public static MachineHardwareProfile Collect()
     {
-        var processorId = ReadWmi("Win32_Processor", "ProcessorId");
-        var boardSerial = ReadWmi("Win32_BaseBoard", "SerialNumber");
-        var biosSerial = ReadWmi("Win32_BIOS", "SerialNumber");
+        var (processorId, boardSerial, biosSerial) = Serials.Value;
         return new MachineHardwareProfile
         {
             MachineId = MachineFingerprint.FromSerials(processorId, boardSerial, biosSerial),
@@ -51,7 +53,7 @@ public sealed class MachineHardwareProfile
     }
 
     /// <summary>The first non-empty value of a WMI property; empty when WMI can't be read, as off Windows.</summary>
-    internal static string ReadWmi(string className, string property)
+    private static string ReadWmi(string className, string property)
     {
         try
         {
