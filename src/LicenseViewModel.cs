@@ -2013,7 +2013,19 @@ public sealed class LicenseViewModel : ObservableObject
         }
 
         // The file is written as UTF-8 with CRLF line endings.
-        File.WriteAllText(dialog.FileName, BuildManualRequestText(), System.Text.Encoding.UTF8);
+        // A file that can't be written, such as one in a folder the user may not write to, is
+        // reported instead of ending the host.
+        try
+        {
+            File.WriteAllText(dialog.FileName, BuildManualRequestText(), System.Text.Encoding.UTF8);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ApplySucceeded = false;
+            ApplyMessage = "The manual request could not be saved: " + ex.Message;
+            return;
+        }
+
         ClearActionNotice();
         ApplySucceeded = true;
         ApplyMessage = "Manual license request saved. Email that file to support@ridgeline.example.";
