@@ -2950,7 +2950,8 @@ public sealed class LicenseViewModel : ObservableObject
             {
                 FileName = browserPath,
                 // --app has no address bar or tabs, so Stripe's own close button is the way out of this window.
-                Arguments = $"--user-data-dir=\"{profileDir}\" --new-window --app=\"{url}\"",
+                // Each argument is passed whole, so a quote in the checkout URL can't add arguments of its own.
+                ArgumentList = { $"--user-data-dir={profileDir}", "--new-window", $"--app={url}" },
                 UseShellExecute = false
             };
             paymentWindow = Process.Start(startInfo);
