@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
@@ -69,9 +70,22 @@ public partial class LicenseWindow : Window
         }
     }
 
-    /// <summary>The support link reads the view model's e-mail on click, so it is the request on screen.</summary>
-    private void OnSupportMailClick(object sender, RoutedEventArgs e) =>
-        Process.Start(new ProcessStartInfo { FileName = _viewModel.SupportMailtoUri, UseShellExecute = true });
+    /// <summary>
+    /// The support link reads the view model's e-mail on click, so it is the request on screen. A
+    /// computer with no e-mail program gets a notice instead of an error that ends the host.
+    /// </summary>
+    private void OnSupportMailClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo { FileName = _viewModel.SupportMailtoUri, UseShellExecute = true });
+        }
+        catch (Win32Exception)
+        {
+            AppNoticeWindow.Show(_viewModel.ApplicationTitle,
+                $"No e-mail program could open the request. Copy the request code or save a manual request, and send it to {_viewModel.SupportEmail}.", this);
+        }
+    }
 
     private void OnRequestNavigate(object sender, RequestNavigateEventArgs e)
     {
