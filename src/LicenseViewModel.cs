@@ -1952,7 +1952,7 @@ public sealed class LicenseViewModel : ObservableObject
         _callLogWindow = new LmCallLogWindow();
         // The call log is owned by whichever window is bound to this view model, so it stays above
         // that window. With none found, it opens unowned.
-        if (System.Windows.Application.Current?.Windows.OfType<System.Windows.Window>().FirstOrDefault(window => window.DataContext == this) is { } owner)
+        if (Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.DataContext == this) is { } owner)
         {
             _callLogWindow.Owner = owner;
         }
@@ -2004,8 +2004,8 @@ public sealed class LicenseViewModel : ObservableObject
             AddExtension = true
         };
 
-        var owner = System.Windows.Application.Current?.Windows
-            .OfType<System.Windows.Window>()
+        var owner = Application.Current?.Windows
+            .OfType<Window>()
             .FirstOrDefault(window => window.DataContext == this);
         if (dialog.ShowDialog(owner) != true)
         {
@@ -2017,7 +2017,7 @@ public sealed class LicenseViewModel : ObservableObject
         // reported instead of ending the host.
         try
         {
-            File.WriteAllText(dialog.FileName, BuildManualRequestText(), System.Text.Encoding.UTF8);
+            File.WriteAllText(dialog.FileName, BuildManualRequestText(), Encoding.UTF8);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -2101,7 +2101,7 @@ public sealed class LicenseViewModel : ObservableObject
         {
             // Only the COM error from a busy clipboard is caught. Any other exception passes to
             // the caller.
-            System.Windows.Clipboard.SetText(CopyableLicenseIdDisplay);
+            Clipboard.SetText(CopyableLicenseIdDisplay);
             ClearActionNotice();
             CopyNotice = "Copied License ID to clipboard";
         }
@@ -2505,7 +2505,7 @@ public sealed class LicenseViewModel : ObservableObject
     {
         try
         {
-            System.Windows.Clipboard.SetText(RequestCode);
+            Clipboard.SetText(RequestCode);
             ApplyMessage = "Request code copied. Next make payment.";
             ApplySucceeded = true;
         }
