@@ -3099,16 +3099,16 @@ public sealed class LicenseViewModel : ObservableObject
     /// <summary>Edge or Chrome, whichever is installed, looked up where each installer always puts it.</summary>
     private static string? PaymentBrowserPath()
     {
-        string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         // The order is the preference: Edge in either Program Files location first, then Chrome.
         // The first existing file wins, and null means the default browser is used.
         string[] candidates =
         {
-            Path.Combine(pf86, "Microsoft", "Edge", "Application", "msedge.exe"),
-            Path.Combine(pf, "Microsoft", "Edge", "Application", "msedge.exe"),
-            Path.Combine(pf, "Google", "Chrome", "Application", "chrome.exe"),
-            Path.Combine(pf86, "Google", "Chrome", "Application", "chrome.exe"),
+            Path.Combine(programFilesX86, "Microsoft", "Edge", "Application", "msedge.exe"),
+            Path.Combine(programFiles, "Microsoft", "Edge", "Application", "msedge.exe"),
+            Path.Combine(programFiles, "Google", "Chrome", "Application", "chrome.exe"),
+            Path.Combine(programFilesX86, "Google", "Chrome", "Application", "chrome.exe"),
         };
         return candidates.FirstOrDefault(File.Exists);
     }
