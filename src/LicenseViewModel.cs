@@ -3039,7 +3039,7 @@ public sealed class LicenseViewModel : ObservableObject
             {
                 using (row)
                 {
-                    string? commandLine = row["CommandLine"]?.ToString() ?? string.Empty;
+                    string commandLine = row["CommandLine"]?.ToString() ?? string.Empty;
 
                     // Helper processes carry --type= along with the same --user-data-dir; only main browser processes are kept.
                     if (commandLine.Contains("--type=", StringComparison.OrdinalIgnoreCase)
